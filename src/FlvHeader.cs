@@ -25,6 +25,10 @@ namespace VideoHelper
         /// every recorded position and to headSize.
         /// </summary>
         private const int FlvHeadCapSize = 24;
+        /// <summary>
+        /// Length of the file header that Init reads.
+        /// </summary>
+        public const int HEADER_LEN = 9;
         public double duration;
         public double width;
         public double height;

@@ -30,6 +30,11 @@ namespace VideoHelper
             UNKNOWN
         };
 
+        /// <summary>
+        /// Length of the tag header that Init reads.
+        /// </summary>
+        public const int TAG_HEADER_LEN = 11;
+
         private byte[] _dataSize = new byte[3];
         private byte[] _timeStamp = new byte[3];
         private byte[] _streamId = new byte[3];
