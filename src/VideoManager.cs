@@ -15,10 +15,9 @@ namespace VideoHelper
     public class VideoManager
     {
         /// <summary>
-        /// This event is private and nothing in this class subscribes to it, so combine progress
-        /// only reaches handlers attached from inside this class.
+        /// Reports the progress of CombineFlv; the sender is the caller's task id.
         /// </summary>
-        private event EventHandler<ProgressEvent> CombineProgressEventHandler;
+        public event EventHandler<ProgressEvent> CombineProgressEventHandler;
 
         public event EventHandler<ProgressEvent> ConvertProgressEventHandler;
 
@@ -77,15 +76,17 @@ namespace VideoHelper
                     using (MemoryStream ms2 = new MemoryStream(File.ReadAllBytes(src2)))
                     {
                         flvTail.ReadHeadFromStream(ms2, ms2.Length);
+                        if (!AreFlvsCombindable(flvHead, flvTail))
+                        {
+                            return false;
+                        }
                         OnCombindProgress(tid, 30, this.mCurrentFlv, this.mTotalFlv);
                         // Skips the second clip's header and the 4 bytes after it, so only its
                         // tags remain. For example, with a 1000 byte file and HeadSize 300 the
                         // buffer is 696 bytes.
                         byte[] buffer = new byte[(((int)ms2.Length) - flvTail.HeadSize) - 4];
                         ms2.Seek((long)(flvTail.HeadSize + 4), SeekOrigin.Begin);
-                        // Reads 4 bytes fewer than the buffer holds, so its last 4 bytes stay
-                        // zero.
-                        ms2.Read(buffer, 0, buffer.Length - 4);
+                        ms2.Read(buffer, 0, buffer.Length);
                         OnCombindProgress(tid, 40, this.mCurrentFlv, this.mTotalFlv);
                         // ms2 is closed here, before the using block ends, because all further
                         // work uses the copied buffer.
@@ -121,7 +122,7 @@ namespace VideoHelper
         /// clips returns false. A missing input or a name that does not end in .flv throws before
         /// any file is written.
         /// </summary>
-        private bool CombineFlv(int tid, string[] flvs, string finalFile)
+        public bool CombineFlv(int tid, string[] flvs, string finalFile)
         {
             if (flvs.Length < 2)
             {
