@@ -32,7 +32,7 @@ namespace VideoHelper
         /// passed on as the progress value without change.
         /// </summary>
         const string progressPattern = @"progress=(\d+)";
-        const string To3GPCmdLine = "-y -i \"{0}\" -vcodec h263 -b 200k -r 14.985 -acodec libamr_nb -ab 7.95k -ar 8000 -ac 1 -s 176x132 \"{1}\"";
+        const string To3GPCmdLine = "-y -i \"{0}\" -vcodec h263 -b 200k -r 14.985 -acodec libamr_nb -ab 7.95k -ar 8000 -ac 1 -s 176x144 \"{1}\"";
         const string To3GPCmdLineWithResolution = "-y -i \"{0}\" -vcodec h263 -b 200k -r 14.985 -acodec libamr_nb -ab 7.95k -ar 8000 -ac 1 -s \"{1}\" \"{2}\"";
         const string ToMPEGCmdLine = "-y -i \"{0}\" -ac 2 -ab 64k -vcodec mpeg4 -s 320x240 \"{1}\"";
         const string ToMPEGCmdLineWithResolution = "-y -i \"{0}\" -ac 2 -ab 64k -vcodec mpeg4 -s \"{1}\" \"{2}\"";
