@@ -125,15 +125,6 @@ namespace VideoHelper
 
                     currTag.SetTagData(TagData[0]);
 
-                    if (currTag.FrameType == FlvTag.VidioFrameType.KEY_FRAME)
-                    {
-                        _currentTag = currTag;
-                        mTimeStamp = currTag.TimeStamp;
-                        // Points at the tag header start: mOffset has passed the header plus the
-                        // one body byte.
-                        mKeyframePos = mOffset - FlvTag.TAG_HEADER_LEN - 1;
-                    }
-
                     nOffInc = 1;
                 }
 
@@ -143,6 +134,14 @@ namespace VideoHelper
                 if (!IncreaseOffset((int) nTagSize - nOffInc, bytesReceived))
                 {
                     break;
+                }
+
+                if (currTag.Type == FlvTag.DataType.VEDIO && currTag.FrameType == FlvTag.VidioFrameType.KEY_FRAME)
+                {
+                    _currentTag = currTag;
+                    mTimeStamp = currTag.TimeStamp;
+                    // Points at the tag header start.
+                    mKeyframePos = currTag.Offset;
                 }
 
                 // Script bodies were read in full and so are not skipped again.

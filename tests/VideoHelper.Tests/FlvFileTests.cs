@@ -32,6 +32,12 @@ namespace VideoHelper.Tests
             Assert.Equal(80u, second);
             Assert.Equal((uint)at[4], position);
 
+            // Received up to the middle of the keyframe at 160 ms, which is not yet whole.
+            received = at[6] + FlvTag.TAG_HEADER_LEN + 3;
+            Assert.True(new FlvFile().CalcStartPosition(new MemoryStream(clip, 0, received), received, true, ref second, ref position));
+            Assert.Equal(80u, second);
+            Assert.Equal((uint)at[4], position);
+
             byte[] text = Encoding.ASCII.GetBytes("this is not a video clip at all");
             Assert.False(new FlvFile().CalcStartPosition(new MemoryStream(text), text.Length, true, ref second, ref position));
         }
