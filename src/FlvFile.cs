@@ -136,7 +136,7 @@ namespace VideoHelper
                     break;
                 }
 
-                if (currTag.Type == FlvTag.DataType.VEDIO && currTag.FrameType == FlvTag.VidioFrameType.KEY_FRAME)
+                if (currTag.FrameType == FlvTag.VidioFrameType.KEY_FRAME)
                 {
                     _currentTag = currTag;
                     mTimeStamp = currTag.TimeStamp;
