@@ -129,7 +129,7 @@ namespace VideoHelper
                 }
 
                 uint nTagSize = currTag.DataSize;
-                // Stops before skipping the rest of the body once that would reach bytesReceived,
+                // Stops before skipping the rest of the body once that would pass bytesReceived,
                 // so the last tag used is one whose body arrived whole.
                 if (!IncreaseOffset((int) nTagSize - nOffInc, bytesReceived))
                 {
@@ -257,7 +257,7 @@ namespace VideoHelper
         {
             try
             {
-                using (System.IO.FileStream inFile = new System.IO.FileStream(fileName, System.IO.FileMode.Open))
+                using (System.IO.FileStream inFile = new System.IO.FileStream(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite))
                 {
                     byte[] head = new byte[FlvHeader.HEADER_LEN];
                     inFile.Read(head, 0, FlvHeader.HEADER_LEN);
@@ -339,8 +339,8 @@ namespace VideoHelper
         }
 
         /// <summary>
-        /// Returns false when the step is negative or when the new offset reaches the limit. The
-        /// offset is still advanced on reaching the limit, and a step of zero always succeeds.
+        /// Returns false when the step is negative or when the new offset passes the limit. The
+        /// offset is still advanced on passing the limit, and a step of zero always succeeds.
         /// </summary>
         private bool IncreaseOffset(int bytesToIncrease, long bytesReceived)
         {
@@ -351,7 +351,7 @@ namespace VideoHelper
                     return false;
                 }
                 mOffset += (uint) bytesToIncrease;
-                if (mOffset >= bytesReceived)
+                if (mOffset > bytesReceived)
                 {
                     return false;
                 }
