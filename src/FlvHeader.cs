@@ -132,12 +132,11 @@ namespace VideoHelper
         /// </summary>
         private bool ParseMetaData(byte[] rawData, ref int start, string key, int depth)
         {
-            byte type = rawData[start];
-
             if (!SeekTo(ref start, 1, rawData.Length))
             {
                 return false;
             }
+            byte type = rawData[start - 1];
 
             int strLength;
             switch (type)
@@ -215,7 +214,7 @@ namespace VideoHelper
                                 return false;
                             }
 
-                            if (!ParseMetaData(rawData, ref start, null, depth + 1))
+                            if (!ParseMetaData(rawData, ref start, strKey, depth + 1))
                             {
                                 return false;
                             }
@@ -231,8 +230,17 @@ namespace VideoHelper
                 case MOVIECLIP:
                 case NULL:
                 case UNDEFINED:
+                    {
+                        break;
+                    }
+
+                // A reference carries a 2-byte index.
                 case REFERENCE:
                     {
+                        if (!SeekTo(ref start, 2, rawData.Length))
+                        {
+                            return false;
+                        }
                         break;
                     }
 
@@ -338,9 +346,19 @@ namespace VideoHelper
                         break;
                     }
 
-                // The payload is not skipped, so later values would be read from the wrong place.
+                // A long string has a 4-byte length before its bytes.
                 case LSTRING:
                     {
+                        if (!SeekTo(ref start, 4, rawData.Length))
+                        {
+                            return false;
+                        }
+                        long lstrLength = Utils.ReadyNInt(rawData, start - 4, 4);
+                        if (lstrLength > rawData.Length - start)
+                        {
+                            return false;
+                        }
+                        start += (int)lstrLength;
                         break;
                     }
 
