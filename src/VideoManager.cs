@@ -203,8 +203,8 @@ namespace VideoHelper
 
         /// <summary>
         /// Runs the encoder with a fixed preset and blocks until it exits or Stop is called. It
-        /// returns true only when the output file exists afterwards; an output left over from an
-        /// earlier run also counts.
+        /// returns true only when the encoder exits with code 0 and the output file exists
+        /// afterwards.
         /// </summary>
         public bool ConvertVideo(string fileName, string toFileName, VideoFormat fmt)
         {
@@ -270,7 +270,7 @@ namespace VideoHelper
                     }
 
 
-                    if (File.Exists(toFileName))
+                    if (p.ExitCode == 0 && File.Exists(toFileName))
                     {
                         ProgressEvent progress = new ProgressEvent();
                         progress.progress = 100;
@@ -278,9 +278,12 @@ namespace VideoHelper
                         if (ConvertProgressEventHandler != null)
                         {
                             // BeginInvoke runs handlers on a thread pool thread, never on the UI
-                            // thread. Handlers must marshal to the form themselves. BeginInvoke on
-                            // a delegate with several handlers throws.
-                            ConvertProgressEventHandler.BeginInvoke(null, progress, null, null);
+                            // thread. Handlers must marshal to the form themselves. BeginInvoke
+                            // takes a delegate with one handler only, so each is begun alone.
+                            foreach (EventHandler<ProgressEvent> handler in ConvertProgressEventHandler.GetInvocationList())
+                            {
+                                handler.BeginInvoke(null, progress, null, null);
+                            }
                         }
                     }
                     else
@@ -358,14 +361,17 @@ namespace VideoHelper
                     }
 
 
-                    if (File.Exists(toFileName))
+                    if (p.ExitCode == 0 && File.Exists(toFileName))
                     {
                         ProgressEvent progress = new ProgressEvent();
                         progress.progress = 100;
 
                         if (ConvertProgressEventHandler != null)
                         {
-                            ConvertProgressEventHandler.BeginInvoke(null, progress, null, null);
+                            foreach (EventHandler<ProgressEvent> handler in ConvertProgressEventHandler.GetInvocationList())
+                            {
+                                handler.BeginInvoke(null, progress, null, null);
+                            }
                         }
                     }
                     else
@@ -420,16 +426,18 @@ namespace VideoHelper
 
         private void OnCombindProgress(int tid, int progress, int current, int total)
         {
-            // Adds the step value to the slots of the pairs already done. For example, with 4
-            // clips, total 3, and the second pair at step 40: (2-1)*33.3 gives 33, plus 40 gives
-            // 73. With only one pair a step of 100 reports 100.
-            int progress2 = (int)((this.mCurrentFlv - 1) * ((100.0 / ((double)this.mTotalFlv)) * 1.0));
-            progress2 += progress;
+            // Adds the step to the slots of the pairs already done, scaled to one pair's slot. For
+            // example, with 4 clips, total 3, and the second pair at step 40: (1*100 + 40) / 3
+            // gives 46. The last pair at step 100 reports 100.
+            int progress2 = (int)(((this.mCurrentFlv - 1) * 100.0 + progress) / this.mTotalFlv);
             ProgressEvent evt = new ProgressEvent();
             evt.progress = progress2;
             if (CombineProgressEventHandler != null)
             {
-                CombineProgressEventHandler.BeginInvoke(tid, evt, null, null);
+                foreach (EventHandler<ProgressEvent> handler in CombineProgressEventHandler.GetInvocationList())
+                {
+                    handler.BeginInvoke(tid, evt, null, null);
+                }
             }
         }
 
@@ -450,7 +458,10 @@ namespace VideoHelper
                     progress.progress = i;
                     if (ConvertProgressEventHandler != null)
                     {
-                        ConvertProgressEventHandler.BeginInvoke(null, progress, null, null);
+                        foreach (EventHandler<ProgressEvent> handler in ConvertProgressEventHandler.GetInvocationList())
+                        {
+                            handler.BeginInvoke(null, progress, null, null);
+                        }
                     }
                 }
             }
@@ -458,7 +469,8 @@ namespace VideoHelper
 
         /// <summary>
         /// Probes the clip for its length in milliseconds and its frame size, then writes one frame
-        /// as an image at that size. If the encoder cannot start, outMP is null and IndexOf throws.
+        /// as an image at that size. If the encoder cannot start, both stay null and no image is
+        /// written; a length the encoder cannot tell leaves duration null.
         /// </summary>
         public static void Retrieve(string filePath, string thumbnailPath, ref string resolution, ref string duration)
         {
@@ -471,6 +483,10 @@ namespace VideoHelper
 
             // get the duration and resoltuion
             string outMP = VideoManager.GetProcessOutput(src);
+            if (outMP == null)
+            {
+                return;
+            }
 
             index = outMP.IndexOf("Duration:");
             if (index != -1)
@@ -484,9 +500,9 @@ namespace VideoHelper
                     if (comaIndex != -1)
                     {
                         duration = str3.Substring(0, comaIndex).Trim();
-                        // TimeSpan.Parse throws on text it cannot read, such as the value the
-                        // encoder prints when the length is unknown.
-                        duration = TimeSpan.Parse(duration).TotalMilliseconds.ToString();
+                        // The encoder prints N/A when the length is unknown; that leaves null.
+                        TimeSpan length;
+                        duration = TimeSpan.TryParse(duration, out length) ? length.TotalMilliseconds.ToString() : null;
                     }
                 }
             }
@@ -530,8 +546,8 @@ namespace VideoHelper
         }
 
         /// <summary>
-        /// Duration-only version of the probe in Retrieve, with the same parsing and the same throw
-        /// when the encoder cannot start.
+        /// Duration-only version of the probe in Retrieve, with the same parsing; null when the
+        /// encoder cannot start or cannot tell the length.
         /// </summary>
         private static string RetrieveDuration(string filePath)
         {
@@ -541,6 +557,10 @@ namespace VideoHelper
 
             // get the duration
             string outMP = VideoManager.GetProcessOutput(src);
+            if (outMP == null)
+            {
+                return null;
+            }
 
             index = outMP.IndexOf("Duration:");
             if (index != -1)
@@ -554,7 +574,8 @@ namespace VideoHelper
                     if (comaIndex != -1)
                     {
                         duration = str3.Substring(0, comaIndex).Trim();
-                        duration = TimeSpan.Parse(duration).TotalMilliseconds.ToString();
+                        TimeSpan length;
+                        duration = TimeSpan.TryParse(duration, out length) ? length.TotalMilliseconds.ToString() : null;
                     }
                 }
             }

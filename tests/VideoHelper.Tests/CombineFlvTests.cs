@@ -46,6 +46,15 @@ namespace VideoHelper.Tests
                     done.Set();
                 }
             };
+            // A second handler on the same event must not stop the reports.
+            var doneToo = new ManualResetEvent(false);
+            manager.CombineProgressEventHandler += (s, e) =>
+            {
+                if (e.progress == 100)
+                {
+                    doneToo.Set();
+                }
+            };
 
             Assert.True(manager.CombineFlv(7, clips, joined));
 
@@ -71,6 +80,7 @@ namespace VideoHelper.Tests
             Assert.Equal(FlvTag.TAG_HEADER_LEN + tag.DataSize, Utils.ReadyNInt(bytes, bytes.Length - 4, 4));
 
             Assert.True(done.WaitOne(5000));
+            Assert.True(doneToo.WaitOne(5000));
             Assert.Equal(7, sender);
         }
 
