@@ -70,12 +70,18 @@ namespace VideoHelper
                 using (MemoryStream ms = new MemoryStream(File.ReadAllBytes(src1)))
                 {
                     OnCombindProgress(tid, 10, this.mCurrentFlv, this.mTotalFlv);
-                    flvHead.ReadHeadFromStream(ms, ms.Length);
+                    if (!flvHead.ReadHeadFromStream(ms, ms.Length))
+                    {
+                        return false;
+                    }
                     OnCombindProgress(tid, 20, this.mCurrentFlv, this.mTotalFlv);
                     FlvFile flvTail = new FlvFile();
                     using (MemoryStream ms2 = new MemoryStream(File.ReadAllBytes(src2)))
                     {
-                        flvTail.ReadHeadFromStream(ms2, ms2.Length);
+                        if (!flvTail.ReadHeadFromStream(ms2, ms2.Length))
+                        {
+                            return false;
+                        }
                         if (!AreFlvsCombindable(flvHead, flvTail))
                         {
                             return false;

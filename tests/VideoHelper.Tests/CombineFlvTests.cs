@@ -99,6 +99,13 @@ namespace VideoHelper.Tests
             string smaller = Clip("c.flv", 1, 176, FlvBuilder.Key(0));
             Assert.False(manager.CombineFlv(1, new[] { a, smaller }, joined));
             Assert.False(File.Exists(joined));
+
+            // Clips without metadata are refused and kept.
+            string[] bare = { Path.Combine(dir, "d.flv"), Path.Combine(dir, "e.flv") };
+            File.WriteAllBytes(bare[0], FlvBuilder.Build(FlvBuilder.Key(0)));
+            File.WriteAllBytes(bare[1], FlvBuilder.Build(FlvBuilder.Key(0)));
+            Assert.False(manager.CombineFlv(1, bare, joined));
+            Assert.All(bare, clip => Assert.True(File.Exists(clip)));
         }
     }
 }
