@@ -129,7 +129,7 @@ namespace VideoHelper
                 }
 
                 uint nTagSize = currTag.DataSize;
-                // Stops before skipping the rest of the body once that would pass bytesReceived,
+                // Stops before skipping the rest of the body once that would reach bytesReceived,
                 // so the last tag used is one whose body arrived whole.
                 if (!IncreaseOffset((int) nTagSize - nOffInc, bytesReceived))
                 {
@@ -339,8 +339,8 @@ namespace VideoHelper
         }
 
         /// <summary>
-        /// Returns false when the step is negative or when the new offset passes the limit. The
-        /// offset is still advanced on passing the limit, and a step of zero always succeeds.
+        /// Returns false when the step is negative or when the new offset reaches the limit. The
+        /// offset is still advanced on reaching the limit, and a step of zero always succeeds.
         /// </summary>
         private bool IncreaseOffset(int bytesToIncrease, long bytesReceived)
         {
@@ -351,7 +351,7 @@ namespace VideoHelper
                     return false;
                 }
                 mOffset += (uint) bytesToIncrease;
-                if (mOffset > bytesReceived)
+                if (mOffset >= bytesReceived)
                 {
                     return false;
                 }
@@ -367,7 +367,8 @@ namespace VideoHelper
             }
 
             // The offset advances before the read, so on failure mOffset still counts these bytes.
-            if (!IncreaseOffset(buf.Length, s.Length)) //受到的数据长度不够
+            // A read may end on the stream's last byte, so the limit is one past it.
+            if (!IncreaseOffset(buf.Length, s.Length + 1)) //受到的数据长度不够
             {
                 return false;
             }
