@@ -284,12 +284,8 @@ namespace VideoHelper
                         if (ConvertProgressEventHandler != null)
                         {
                             // BeginInvoke runs handlers on a thread pool thread, never on the UI
-                            // thread. Handlers must marshal to the form themselves. BeginInvoke
-                            // takes a delegate with one handler only, so each is begun alone.
-                            foreach (EventHandler<ProgressEvent> handler in ConvertProgressEventHandler.GetInvocationList())
-                            {
-                                handler.BeginInvoke(null, progress, null, null);
-                            }
+                            // thread. Handlers must marshal to the form themselves.
+                            BeginEach(ConvertProgressEventHandler, null, progress);
                         }
                     }
                     else
@@ -374,10 +370,7 @@ namespace VideoHelper
 
                         if (ConvertProgressEventHandler != null)
                         {
-                            foreach (EventHandler<ProgressEvent> handler in ConvertProgressEventHandler.GetInvocationList())
-                            {
-                                handler.BeginInvoke(null, progress, null, null);
-                            }
+                            BeginEach(ConvertProgressEventHandler, null, progress);
                         }
                     }
                     else
@@ -392,6 +385,17 @@ namespace VideoHelper
             }
 
             return true;
+        }
+
+        /// <summary>
+        /// BeginInvoke takes a delegate with one handler only, so each handler is begun alone.
+        /// </summary>
+        private static void BeginEach(EventHandler<ProgressEvent> handlers, object sender, ProgressEvent e)
+        {
+            foreach (EventHandler<ProgressEvent> handler in handlers.GetInvocationList())
+            {
+                handler.BeginInvoke(sender, e, null, null);
+            }
         }
 
         private static string StripQuotes(string value)
@@ -440,10 +444,7 @@ namespace VideoHelper
             evt.progress = progress2;
             if (CombineProgressEventHandler != null)
             {
-                foreach (EventHandler<ProgressEvent> handler in CombineProgressEventHandler.GetInvocationList())
-                {
-                    handler.BeginInvoke(tid, evt, null, null);
-                }
+                BeginEach(CombineProgressEventHandler, tid, evt);
             }
         }
 
@@ -464,10 +465,7 @@ namespace VideoHelper
                     progress.progress = i;
                     if (ConvertProgressEventHandler != null)
                     {
-                        foreach (EventHandler<ProgressEvent> handler in ConvertProgressEventHandler.GetInvocationList())
-                        {
-                            handler.BeginInvoke(null, progress, null, null);
-                        }
+                        BeginEach(ConvertProgressEventHandler, null, progress);
                     }
                 }
             }
