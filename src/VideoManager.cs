@@ -91,7 +91,7 @@ namespace VideoHelper
                         // tags remain. For example, with a 1000 byte file and HeadSize 300 the
                         // buffer is 696 bytes.
                         byte[] buffer = new byte[(((int)ms2.Length) - flvTail.HeadSize) - 4];
-                        ms2.Seek((long)(flvTail.HeadSize + 4), SeekOrigin.Begin);
+                        ms2.Seek(flvTail.HeadSize + 4, SeekOrigin.Begin);
                         ms2.Read(buffer, 0, buffer.Length);
                         OnCombindProgress(tid, 40, this.mCurrentFlv, this.mTotalFlv);
                         // ms2 is closed here, before the using block ends, because all further
@@ -160,30 +160,27 @@ namespace VideoHelper
             }
             // One merge per pair, so three clips give a total of 2.
             this.mTotalFlv = flvs.Length - 1;
-            string str = flvs[0];
-            string str2 = null;
-            long ticks = 0L;
+            string joined = flvs[0];
             string path = null;
             this.OnCombindProgress(tid, 1, this.mCurrentFlv, this.mTotalFlv);
             for (int i = 1; i < flvs.Length; i++)
             {
                 this.mCurrentFlv = i;
-                str2 = flvs[i];
                 // Adding i keeps names apart when two passes fall within the same clock tick. The
                 // temporary file is relative, so it lands in the current working directory.
-                ticks = DateTime.Now.Ticks + i;
+                long ticks = DateTime.Now.Ticks + i;
                 path = "tmp" + ticks + ".flv";
-                if (!this.Combine2Flvs(tid, str, str2, path))
+                if (!this.Combine2Flvs(tid, joined, flvs[i], path))
                 {
                     return false;
                 }
                 // From the second pass on, the previous temporary result is deleted. The first
-                // pass keeps flvs[0], because str still names an input file at that point.
-                if ((i > 1) && File.Exists(str))
+                // pass keeps flvs[0], because joined still names an input file at that point.
+                if ((i > 1) && File.Exists(joined))
                 {
-                    File.Delete(str);
+                    File.Delete(joined);
                 }
-                str = path;
+                joined = path;
                 this.OnCombindProgress(tid, 100, this.mCurrentFlv, this.mTotalFlv);
             }
             this.OnCombindProgress(tid, 100, this.mCurrentFlv, this.mTotalFlv);
@@ -193,9 +190,9 @@ namespace VideoHelper
                 {
                     File.Move(path, finalFile);
                     // On success every input clip is deleted. Callers lose the source files.
-                    foreach (string str4 in flvs)
+                    foreach (string flv in flvs)
                     {
-                        File.Delete(str4);
+                        File.Delete(flv);
                     }
                     return true;
                 }
@@ -439,9 +436,9 @@ namespace VideoHelper
             // Adds the step to the slots of the pairs already done, scaled to one pair's slot. For
             // example, with 4 clips, total 3, and the second pair at step 40: (1*100 + 40) / 3
             // gives 46. The last pair at step 100 reports 100.
-            int progress2 = (int)(((this.mCurrentFlv - 1) * 100.0 + progress) / this.mTotalFlv);
+            int overall = (int)(((this.mCurrentFlv - 1) * 100.0 + progress) / this.mTotalFlv);
             ProgressEvent evt = new ProgressEvent();
-            evt.progress = progress2;
+            evt.progress = overall;
             if (CombineProgressEventHandler != null)
             {
                 BeginEach(CombineProgressEventHandler, tid, evt);
@@ -455,12 +452,12 @@ namespace VideoHelper
                 Debug.WriteLine(outLine.Data);
 
                 Regex r = new Regex(progressPattern, options);
-                Match p = r.Match(outLine.Data);
-                if (p.Success)
+                Match match = r.Match(outLine.Data);
+                if (match.Success)
                 {
                     // Parse cannot overflow here on normal output, but a digit run that does not
                     // fit in an Int32 would throw on the reading thread.
-                    int i = Int32.Parse(p.Groups[1].Value);
+                    int i = Int32.Parse(match.Groups[1].Value);
                     ProgressEvent progress = new ProgressEvent();
                     progress.progress = i;
                     if (ConvertProgressEventHandler != null)
@@ -480,7 +477,7 @@ namespace VideoHelper
         {
             string src = " -i \"" + StripQuotes(filePath) + "\"";
             int index;
-            string str3;
+            string rest;
 
             resolution = null;
             duration = null;
@@ -495,15 +492,15 @@ namespace VideoHelper
             index = outMP.IndexOf("Duration:");
             if (index != -1)
             {
-                str3 = outMP.Substring(index);
-                index = str3.IndexOf(":");
+                rest = outMP.Substring(index);
+                index = rest.IndexOf(":");
                 if (index != -1)
                 {
-                    str3 = str3.Substring(index + 1);
-                    int comaIndex = str3.IndexOf(",");
+                    rest = rest.Substring(index + 1);
+                    int comaIndex = rest.IndexOf(",");
                     if (comaIndex != -1)
                     {
-                        duration = str3.Substring(0, comaIndex).Trim();
+                        duration = rest.Substring(0, comaIndex).Trim();
                         // The encoder prints N/A when the length is unknown; that leaves null.
                         TimeSpan length;
                         duration = TimeSpan.TryParse(duration, out length) ? length.TotalMilliseconds.ToString() : null;
@@ -517,22 +514,22 @@ namespace VideoHelper
             index = outMP.IndexOf("Video:");
             if (index != -1)
             {
-                str3 = outMP.Substring(index);
+                rest = outMP.Substring(index);
 
-                index = str3.IndexOf(",");
+                index = rest.IndexOf(",");
                 if (index != -1)
                 {
-                    str3 = str3.Substring(index + 1);
+                    rest = rest.Substring(index + 1);
 
-                    index = str3.IndexOf(",");
+                    index = rest.IndexOf(",");
                     if (index != -1)
                     {
-                        str3 = str3.Substring(index + 1);
+                        rest = rest.Substring(index + 1);
 
-                        index = str3.IndexOf("[");
+                        index = rest.IndexOf("[");
                         if (index != -1)
                         {
-                            resolution = str3.Substring(0, index).Trim();
+                            resolution = rest.Substring(0, index).Trim();
                         }
                     }
                 }
@@ -569,15 +566,15 @@ namespace VideoHelper
             index = outMP.IndexOf("Duration:");
             if (index != -1)
             {
-                string str3 = outMP.Substring(index);
-                index = str3.IndexOf(":");
+                string rest = outMP.Substring(index);
+                index = rest.IndexOf(":");
                 if (index != -1)
                 {
-                    str3 = str3.Substring(index + 1);
-                    int comaIndex = str3.IndexOf(",");
+                    rest = rest.Substring(index + 1);
+                    int comaIndex = rest.IndexOf(",");
                     if (comaIndex != -1)
                     {
-                        duration = str3.Substring(0, comaIndex).Trim();
+                        duration = rest.Substring(0, comaIndex).Trim();
                         TimeSpan length;
                         duration = TimeSpan.TryParse(duration, out length) ? length.TotalMilliseconds.ToString() : null;
                     }
