@@ -446,12 +446,11 @@ namespace VideoHelper
                     {
                         case FlvTag.DataType.VEDIO:
                         case FlvTag.DataType.AUDIO:
-                            uint tmpStamp = currTag.TimeStamp + tBase;
-                            byte[] arrayTmp = Utils.UInt32ToArry(tmpStamp);
-                            rawData[currTag.Offset + 4] = arrayTmp[1];
-                            rawData[currTag.Offset + 5] = arrayTmp[2];
-                            rawData[currTag.Offset + 6] = arrayTmp[3];
-                            rawData[currTag.Offset + 7] = arrayTmp[0];
+                            byte[] stampBytes = Utils.UInt32ToArry(currTag.TimeStamp + tBase);
+                            rawData[currTag.Offset + 4] = stampBytes[1];
+                            rawData[currTag.Offset + 5] = stampBytes[2];
+                            rawData[currTag.Offset + 6] = stampBytes[3];
+                            rawData[currTag.Offset + 7] = stampBytes[0];
                             break;
                         case FlvTag.DataType.SCRIPT:
                             // A script tag in an appended segment stops processing, so tags after

@@ -62,7 +62,7 @@ namespace VideoHelper
         public bool Init(byte[] buf)
         {
             //buf length must be 9
-            if (buf.Length != 9)
+            if (buf.Length != HEADER_LEN)
             {
                 return false;
             }
@@ -97,23 +97,20 @@ namespace VideoHelper
         /// </summary>
         public bool ParseMetaData(byte[] rawData)
         {
-            byte type = rawData[0];
-
             uint strLength = Utils.ReadyNInt(rawData, 1, 2);
             if (strLength != METADATA.Length)
             {
                 return false;
             }
 
-            string str = ASCIIEncoding.Default.GetString(rawData, 3, (int)strLength);
-            if (str.ToUpper() != METADATA.ToUpper())
+            string name = ASCIIEncoding.Default.GetString(rawData, 3, (int)strLength);
+            if (name.ToUpper() != METADATA.ToUpper())
             {
                 return false;
             }
 
             int start = 3 + (int)strLength;
-            bool rv;
-            rv = ParseMetaData(rawData, ref start, str, 0);
+            bool rv = ParseMetaData(rawData, ref start, name, 0);
             if (rv)
             {
                 headSize = FlvHeadCapSize + rawData.Length;
@@ -315,8 +312,7 @@ namespace VideoHelper
 
                 case STRICTARRAY:
                     {
-                        uint arrayCount = 0;
-                        arrayCount = Utils.ReadyNInt(rawData, start, 4);
+                        uint arrayCount = Utils.ReadyNInt(rawData, start, 4);
                         if (SeekTo(ref start, 4, rawData.Length))
                         {
                             // Stops early when the body runs out, even if fewer items than the

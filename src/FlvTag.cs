@@ -53,7 +53,7 @@ namespace VideoHelper
         /// </summary>
         public bool Init(byte[] buf)
         {
-            if (buf.Length < 11)
+            if (buf.Length < TAG_HEADER_LEN)
             {
                 return false;
             }
@@ -61,11 +61,10 @@ namespace VideoHelper
             this._tagType = buf[0];
             this.mDataSize = Utils.ReadyNInt(buf, 1, 3);
             this.mTimeStamp = Utils.ReadyNInt(buf, 4, 3);
-            byte timeStampExtended = buf[7];
-            this._timeStampExtended = timeStampExtended;
+            this._timeStampExtended = buf[7];
             // Byte 7 becomes the top 8 bits of the timestamp. For example, 0x01 there adds
             // 16777216 milliseconds.
-            this.mTimeStamp += ((uint)timeStampExtended) << 24;
+            this.mTimeStamp += ((uint)this._timeStampExtended) << 24;
             this.mStreamId = Utils.ReadyNInt(buf, 8, 3);
 
             return true;

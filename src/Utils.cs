@@ -20,8 +20,7 @@ namespace VideoHelper
         public static double ReadDouble(byte[] arry, int start)
         {
             byte[] double_bytes = new byte[8];
-            int i = 0;
-            for (i = 0; i < 8; ++i)
+            for (int i = 0; i < 8; ++i)
             {
                 double_bytes[7 - i] = arry[start + i];
             }
